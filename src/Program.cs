@@ -276,8 +276,9 @@ namespace SolriTia.ArchiCADInstaller
                 }
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
                 return false;
             }
             return true;

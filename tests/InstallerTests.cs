@@ -24,21 +24,25 @@ namespace SolriTia.ArchiCADInstaller.Tests
             Directory.Delete(root, true);
         }
 
-        void Run(string exe, string arguments)
+        // With no display, a message box fails to open and ends the program instead of waiting.
+        string Run(string exe, string arguments, int exitCode = 0)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false };
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardError = true };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
+            start.EnvironmentVariables.Remove("DISPLAY");
             using (Process process = Process.Start(start))
             {
+                string errors = process.StandardError.ReadToEnd();
                 Assert.True(process.WaitForExit(60000));
-                Assert.Equal(0, process.ExitCode);
+                Assert.Equal(exitCode, process.ExitCode);
+                return errors;
             }
         }
 
-        void Installer(string arguments = "")
+        string Installer(string arguments = "", int exitCode = 0)
         {
-            Run(Path.Combine(setupDir, "ArchiCADInstaller.exe"), arguments);
+            return Run(Path.Combine(setupDir, "ArchiCADInstaller.exe"), arguments, exitCode);
         }
 
         string ArchiCAD(string version, string registration = "")
@@ -80,6 +84,17 @@ namespace SolriTia.ArchiCADInstaller.Tests
             Assert.Equal("add-on 27", File.ReadAllText(Installed(v27, addOn27)));
             Assert.Equal("add-on 25", File.ReadAllText(Installed(v25, addOn25)));
             Assert.False(File.Exists(oldFile));
+        }
+
+        [Fact]
+        public void InstallErrorIsShownInAMessageBox()
+        {
+            string v27 = ArchiCAD("27");
+            // A file where the add-on folder belongs, so that the folder can't be created.
+            File.WriteAllText(Path.Combine(v27, "Add-Ons", "SolriTia"), "");
+            AddOnBeside("27");
+
+            Assert.Contains("MessageBox.Show", Installer("", 1));
         }
 
         [Fact]
