@@ -111,14 +111,15 @@ namespace SolriTia.ArchiCADInstaller
                         {
                             ii++;
                             // Walks up from the file's folder until reaching the folder directly
-                            // below the installation folder. The walk is capped at 101 steps.
+                            // below the installation folder. The walk is capped at 101 steps and
+                            // ends at the root.
                             if (pDir.Parent.FullName == archicadInstDir.FullName)
                             {
                                 directories.Add(pDir);
                                 break;
                             }
                             pDir = pDir.Parent;
-                        } while (ii <= 100);
+                        } while (ii <= 100 && pDir.Parent != null);
                     }
 
                     // Each .apx file adds its top-level folder once, so a group's size is the
@@ -218,7 +219,7 @@ namespace SolriTia.ArchiCADInstaller
                                 break;
                             }
                             pDir = pDir.Parent;
-                        } while (ii <= 100);
+                        } while (ii <= 100 && pDir.Parent != null);
                     }
 
                     Dictionary<string, List<DirectoryInfo>> dicList = new Dictionary<string, List<DirectoryInfo>>();
