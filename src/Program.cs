@@ -270,6 +270,10 @@ namespace SolriTia.ArchiCADInstaller
                     {
                         File.Copy(sourceFullname, tarFullname);
                     }
+                    else
+                    {
+                        return false;
+                    }
                 }
                 else
                 {
