@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SolriTia.ArchiCADInstaller.Tests
@@ -33,10 +34,10 @@ namespace SolriTia.ArchiCADInstaller.Tests
             start.EnvironmentVariables.Remove("DISPLAY");
             using (Process process = Process.Start(start))
             {
-                string errors = process.StandardError.ReadToEnd();
+                Task<string> errors = process.StandardError.ReadToEndAsync();
                 Assert.True(process.WaitForExit(60000));
                 Assert.Equal(exitCode, process.ExitCode);
-                return errors;
+                return errors.Result;
             }
         }
 
