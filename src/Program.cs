@@ -53,7 +53,7 @@ namespace SolriTia.ArchiCADInstaller
             }
             else
             {
-                List<bool> test = new List<bool>();
+                List<bool> installed = new List<bool>();
 
                 // Files from older versions and naming schemes are removed before versions 24 to
                 // 30 are installed.
@@ -68,13 +68,13 @@ namespace SolriTia.ArchiCADInstaller
                 unInstallExtension("SolriTia_ArchiCAD21_Extension.apx", "21");
                 unInstallExtension("SolriTia_ArchiCAD22_Extension.apx", "22");
                 unInstallExtension("SolriTia_ArchiCAD23_Extension.apx", "23");
-                test.Add(installExtension("SolriTia_ArchiCAD24_Extension.apx", "24"));
-                test.Add(installExtension("SolriTia_ArchiCAD25_Extension.apx", "25"));
-                test.Add(installExtension("SolriTia_ArchiCAD26_Extension.apx", "26"));
-                test.Add(installExtension("SolriTia_ArchiCAD27_Extension.apx", "27"));
-                test.Add(installExtension("SolriTia_ArchiCAD28_Extension.apx", "28"));
-                test.Add(installExtension("SolriTia_ArchiCAD29_Extension.apx", "29"));
-                test.Add(installExtension("SolriTia_ArchiCAD30_Extension.apx", "30"));
+                installed.Add(installExtension("SolriTia_ArchiCAD24_Extension.apx", "24"));
+                installed.Add(installExtension("SolriTia_ArchiCAD25_Extension.apx", "25"));
+                installed.Add(installExtension("SolriTia_ArchiCAD26_Extension.apx", "26"));
+                installed.Add(installExtension("SolriTia_ArchiCAD27_Extension.apx", "27"));
+                installed.Add(installExtension("SolriTia_ArchiCAD28_Extension.apx", "28"));
+                installed.Add(installExtension("SolriTia_ArchiCAD29_Extension.apx", "29"));
+                installed.Add(installExtension("SolriTia_ArchiCAD30_Extension.apx", "30"));
             }
         }
 
