@@ -136,9 +136,9 @@ namespace SolriTia.ArchiCADInstaller
 
                     }
                     List<List<DirectoryInfo>> list = new List<List<DirectoryInfo>>();
-                    foreach (KeyValuePair<string, List<DirectoryInfo>> l_itm in dicList)
+                    foreach (KeyValuePair<string, List<DirectoryInfo>> group in dicList)
                     {
-                        list.Add(l_itm.Value);
+                        list.Add(group.Value);
                     }
                     // Orders groups by descending size, so the first group is the direct subfolder
                     // of the installation folder that holds the most .apx files. That subfolder is
@@ -234,9 +234,9 @@ namespace SolriTia.ArchiCADInstaller
 
                     }
                     List<List<DirectoryInfo>> list = new List<List<DirectoryInfo>>();
-                    foreach (KeyValuePair<string, List<DirectoryInfo>> l_itm in dicList)
+                    foreach (KeyValuePair<string, List<DirectoryInfo>> group in dicList)
                     {
-                        list.Add(l_itm.Value);
+                        list.Add(group.Value);
                     }
                     list.Sort(new DirectoryListComparer());
 
