@@ -106,10 +106,10 @@ namespace SolriTia.ArchiCADInstaller
                     foreach (FileInfo apxFile in apxFiles)
                     {
                         DirectoryInfo pDir = apxFile.Directory;
-                        int ii = 0;
+                        int steps = 0;
                         do
                         {
-                            ii++;
+                            steps++;
                             // Walks up from the file's folder until reaching the folder directly
                             // below the installation folder. The walk is capped at 101 steps and
                             // ends at the root.
@@ -119,7 +119,7 @@ namespace SolriTia.ArchiCADInstaller
                                 break;
                             }
                             pDir = pDir.Parent;
-                        } while (ii <= 100 && pDir.Parent != null);
+                        } while (steps <= 100 && pDir.Parent != null);
                     }
 
                     // Each .apx file adds its top-level folder once, so a group's size is the
@@ -209,17 +209,17 @@ namespace SolriTia.ArchiCADInstaller
                     foreach (FileInfo apxFile in apxFiles)
                     {
                         DirectoryInfo pDir = apxFile.Directory;
-                        int ii = 0;
+                        int steps = 0;
                         do
                         {
-                            ii++;
+                            steps++;
                             if (pDir.Parent.FullName == archicadInstDir.FullName)
                             {
                                 directories.Add(pDir);
                                 break;
                             }
                             pDir = pDir.Parent;
-                        } while (ii <= 100 && pDir.Parent != null);
+                        } while (steps <= 100 && pDir.Parent != null);
                     }
 
                     Dictionary<string, List<DirectoryInfo>> dicList = new Dictionary<string, List<DirectoryInfo>>();
